@@ -275,7 +275,7 @@ namespace IOMux
             {
                 // Only customer-audience instances get view models, so Instances, the tree, the
                 // report and code generation never see any other instance.
-                if (instance.Audience == ChipModel.Instance.Audiences.Customer)
+                if (instance.Audience == ChipModel.Audience.Customer)
                 {
                     instanceViewModels.Add(new InstanceViewModel(instance, this));
                 }
@@ -471,7 +471,7 @@ namespace IOMux
                     // instance. A reference that does not resolve gives a null and throws here.
                     var sig = this.ChipModel.GetSignal(mode.SignalRef);
                     var inst = this.ChipModel.GetInstanceFromSignal(mode.SignalRef);
-                    if (sig.Audience == ChipModel.Signal.Audiences.Customer)
+                    if (sig.Audience == ChipModel.Audience.Customer)
                     {
                         var modeLabel = String.Format("{0} - {1} ({2})", inst.Name, sig.Name, mode.Name);
                         // The pad's default alternate mode is shown in bold so it stands out from
@@ -805,7 +805,7 @@ namespace IOMux
                 this.DesignTable.RowGroups[0].Rows[row].Cells[6].BorderThickness = new Thickness(0, 1, 1, 1);
                 this.DesignTable.RowGroups[0].Rows[row].Cells[6].BorderBrush = Brushes.Black;
             }
-            else if (this.ViewMode == DataViewMode.Shared)
+            else if (this.ViewMode == DataViewMode.SharedPins)
             {
                 this.DesignTable.RowGroups[0].Rows[row].Cells.Add(new TableCell(new Paragraph(new InlineUIContainer(new TextBlock(new Bold(new Run("Shared Signals")))))));
                 this.DesignTable.RowGroups[0].Rows[row].Cells[4].BorderThickness = new Thickness(0, 1, 1, 1);
@@ -960,7 +960,7 @@ namespace IOMux
                                 col5.Inlines.Add(new Run("(Not muxed)"));
                             }
 
-                            if (this.ViewMode == DataViewMode.Shared)
+                            if (this.ViewMode == DataViewMode.SharedPins)
                             {
                                 if (!string.IsNullOrEmpty(signal.Comment))
                                     signalRow.ToolTip = signal.Comment;

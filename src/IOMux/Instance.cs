@@ -40,9 +40,9 @@ namespace IOMux
             ObservableCollection<SignalViewModel> signals = new ObservableCollection<SignalViewModel>();
             foreach (EVDERIA.ChipModel.Signal signal in Instance.Signals)
             {
-                // Only Terminal-audience signals become child nodes, so Signals.Count and the
+                // Only Customer-audience signals become child nodes, so Signals.Count and the
                 // check state count only these.
-                if (signal.Audience == EVDERIA.ChipModel.Placeholder.Terminal)           // Excluding hardware-side signals 
+                if (signal.Audience == EVDERIA.ChipModel.Audience.Customer)           // Excluding hardware-side signals 
                 {
                     signals.Add(new SignalViewModel(signal, this));
                 }

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Documents;
-using EVDERIA.ChipModel;
+using static EVDERIA.ChipModel;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -1,5 +1,5 @@
 using System;
-using EVDERIA.ChipModel;
+using static EVDERIA.ChipModel;
 
 namespace IOMux
 {

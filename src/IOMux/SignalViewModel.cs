@@ -15,7 +15,6 @@ using Orientation = System.Windows.Controls.Orientation;
 using TextBlock = System.Windows.Controls.TextBlock;
 using Grid = System.Windows.Controls.Grid;
 
-using Target = EVDERIA.ChipModel.Target;
 using Signal = EVDERIA.ChipModel.Signal;
 using PadNet = EVDERIA.ChipModel.PadNet;
 using Instance = EVDERIA.ChipModel.Instance;

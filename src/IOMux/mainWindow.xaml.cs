@@ -19,7 +19,7 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 
 using EVDERIA;
-using IOMux.Utils;
+using Utils;
 
 namespace IOMux
 {
@@ -1594,4 +1594,31 @@ namespace IOMux
 
         #endregion // SIGNAL TREE OVERVIEW RULER
     }
+
+    #region Data Definitions
+
+    public enum CodeStyles
+    {
+        Basic,
+        ExpandedFields,
+        CommentedSelections,
+        FullComments
+    }
+
+    public enum DataViewMode
+    {
+        SharedPins,
+        Comments,
+        BallDiagram
+    }
+
+    /// <summary>
+    /// Implementers expose the brush used to paint the ruler's background.
+    /// </summary>
+    public interface IOverviewRuler
+    {
+        Brush Background { get; }
+    }
+
+    #endregion Data Definitions
 }

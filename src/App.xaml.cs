@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace IOMux
+{
+    public partial class App : Application
+    {
+    }
+}
