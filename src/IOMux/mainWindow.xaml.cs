@@ -232,8 +232,8 @@ namespace IOMux
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Choosing Yes saves before closing, but a cancelled Save As does not stop the close
-            // here, unlike the device, open and import paths.
+            // Choosing Yes saves before closing; a cancelled Save As leaves the design dirty and
+            // keeps the window open, as the device, open and import paths do.
             if (IsDesignDirty)
             {
                 MessageBoxResult result = MessageBox.Show(string.Format("Design {0} has been modified. Save changes?", DesignFilename), "IO Mux", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
@@ -241,6 +241,13 @@ namespace IOMux
                 if (result == MessageBoxResult.Yes)
                 {
                     SaveCommand_Executed(null, null);
+
+                    // If save cancelled as-well then also cancel the close.
+                    if (IsDesignDirty)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
                 }
                 else if (result == MessageBoxResult.Cancel)
                 {
@@ -825,7 +832,7 @@ namespace IOMux
 
         private void SelectAll_Executed(object sender, RoutedEventArgs e)
         {
-
+            DesignTextBox.SelectAll();
         }
 
 
