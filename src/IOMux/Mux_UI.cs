@@ -484,7 +484,7 @@ namespace IOMux
         }
 
         /// <summary>
-        /// An empty or null filter lets every item through. Otherwise a Register or PowerGroup
+        /// An empty or null filter lets every item through. Otherwise a Register or PowerSetting
         /// passes when its Name contains FilterString, and the match is ordinal and case-sensitive.
         /// Items of any other type are rejected.
         /// </summary>
@@ -497,9 +497,9 @@ namespace IOMux
                 return (item as Register).Name.Contains(FilterString);
             }
 
-            if (item is PowerGroup)
+            if (item is PowerSetting)
             {
-                return ((item as PowerGroup).Name.Contains(FilterString));
+                return ((item as PowerSetting).Name.Contains(FilterString));
             }
             return false;
         }
