@@ -213,9 +213,10 @@ namespace IOMux
         {
             if (value == this._IsChecked) return;
 
-            // Leaving the indeterminate state always lands on true, whatever value was passed, so
-            // a user click on a mixed node checks every signal rather than clearing them.
-            this._IsChecked = (this._IsChecked == null) ? true : value;
+            // A user click (updateChildren) leaving the indeterminate state lands on true, whatever
+            // value was passed, so it checks every signal rather than clearing them; a state
+            // derived from the signals takes their value.
+            this._IsChecked = (this._IsChecked == null && updateChildren) ? true : value;
 
             // Chip.IsLoaded is switched off while the children are pushed so that per-signal
             // changes do not each rerun conflict and document updates; the saved value is put back
@@ -277,6 +278,8 @@ namespace IOMux
             // updateChildren is false here so that deriving the state from the signals never
             // writes back to them.
             SetIsChecked(state, false);
+            this.OnPropertyChanged("SignalCount");
+            this.OnPropertyChanged("ContextMenu");
             return state;
         }
 

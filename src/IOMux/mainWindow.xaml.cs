@@ -1060,8 +1060,8 @@ namespace IOMux
             // onto the tree is only allowed while a drag is running.
             bool previousDrop = this.PeripheralTreeViewCtrl.AllowDrop;
             this.PeripheralTreeViewCtrl.AllowDrop = true;
-            // DragOver is attached on every drag and never detached here, so each drag adds one
-            // more handler; every attached handler moves the adorner and may scroll.
+            // DragOver is attached for this drag only and detached once DoDragDrop returns, so one
+            // handler moves the adorner and may scroll.
             this.PeripheralTreeViewCtrl.DragOver += TreeView_DragOver;
             ContentPresenter element = EnumVisual(sender as Visual, typeof(ContentPresenter)) as ContentPresenter;
             _Adorner = new DragAdorner(this.PeripheralTreeViewCtrl, element, true, 0.75);
@@ -1072,6 +1072,7 @@ namespace IOMux
             // the two must match.
             DataObject data = new DataObject("IOMux.SignalViewModel", (sender as TreeViewItem).DataContext as SignalViewModel);
             DragDrop.DoDragDrop(this.PeripheralTreeViewCtrl, data, DragDropEffects.Move | DragDropEffects.Scroll);
+            this.PeripheralTreeViewCtrl.DragOver -= TreeView_DragOver;
 
             this.PeripheralTreeViewCtrl.AllowDrop = previousDrop;
             // The adorner layer is looked up again instead of reusing _AdornerLayer; both refer to
