@@ -261,6 +261,7 @@ namespace IOMux
 
             this.PinMuxDesign = new PinMuxDesign();
             this.PinMuxDesign.Chip = this.ChipModel.Description;
+            this.PinMuxDesign.Package = this.ChipModel.Package.Name;
             this.PinMuxDesign.ToolVersion = ((MainWindow)Application.Current.MainWindow).Version;
 
             this.CodeGenerator = new CodeGenerator(this.ChipModel);
@@ -1267,9 +1268,10 @@ namespace IOMux
         }
 
         /// <summary>
-        /// Design entries whose IsChecked is false are skipped. Unresolved signals, registers or
-        /// power groups open chooser dialogs. If the signal chooser returns None, the load stops
-        /// right away and leaves IsLoaded false and IsWorking true.
+        /// Design entries whose IsChecked is false are loaded too, so their aliases, comments and
+        /// routings survive. Unresolved signals, registers or power groups open chooser dialogs. If
+        /// the signal chooser returns None, the load stops right away and leaves IsLoaded false and
+        /// IsWorking true.
         /// </summary>
         public void LoadDesign(PinMuxDesign design)
         {
@@ -1285,8 +1287,6 @@ namespace IOMux
             {
                 foreach (var signalDesign in design.SignalDesigns)
                 {
-                    if (signalDesign.IsChecked == false) continue;
-
                     var instances = new List<InstanceViewModel>(Instances);
                     // SingleOrDefault throws if two instances both contain a signal with this
                     // name.
@@ -1732,8 +1732,8 @@ namespace IOMux
         }
 
         /// <summary>
-        /// Only the board, board revision and version affect the document header, so other property
-        /// changes do not trigger a rebuild.
+        /// Only the board, board revision and version in the document header and the power settings'
+        /// voltages affect the document, so other property changes do not trigger a rebuild.
         /// </summary>
         void DesignSetting_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -1746,6 +1746,7 @@ namespace IOMux
                 case "Board":
                 case "BoardRevision":
                 case "Version":
+                case "Voltage":
                     updateDoc = true;
                     break;
 

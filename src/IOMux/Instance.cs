@@ -126,7 +126,7 @@ namespace IOMux
         {
             get
             {
-                return Chip.CodeGenerator.Compose(this, CodeStyles.Basic);
+                return Chip.CodeGenerator.Compose(this, Chip.CodeStyle);
             }
         }
 
@@ -166,6 +166,9 @@ namespace IOMux
             get
             {
                 string status = string.Empty;
+                // The power groups of the pads that the ticked signals are routed to, each once.
+                _PowerGroups = Signals.Where(s => s.IsChecked == true && s.CurrentRouting.Pad.PowerGroup != null)
+                    .Select(s => s.CurrentRouting.Pad.PowerGroup.Name).Distinct().ToList();
                 // With no power groups the status is empty. A status is given when the first group
                 // has no voltage set, or when any other group's voltage differs from it; in that
                 // case all groups are listed, for example "Check power settings for A, B".

@@ -63,6 +63,13 @@ namespace IOMux.Tests
             var chip = LoadChip(description + ".chipdata.xml");
             Assert.Equal(description, chip.Description);
 
+            // The overview ruler maps onto the file order, so instances and signals stand in the tree's order.
+            var byName = Utils.StringLogicalComparer.Default;
+            var instances = chip.InstanceList.Instances.Where(i => i.Audience == ChipModel.Audience.Customer).ToList();
+            Assert.Equal(instances.Select(i => i.Name).OrderBy(n => n, byName), instances.Select(i => i.Name));
+            foreach (var signals in instances.Select(i => i.Signals.Where(s => s.Audience == ChipModel.Audience.Customer).Select(s => s.Name).ToList()))
+                Assert.Equal(signals.OrderBy(n => n, byName), signals);
+
             // Every field decodes its register's word, as code generation needs.
             Assert.NotEmpty(chip.Registers);
             Assert.All(chip.Registers.SelectMany(r => r.Fields), f => Assert.NotNull(f.Value));
