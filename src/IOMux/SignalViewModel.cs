@@ -228,10 +228,13 @@ namespace IOMux
                     }
 
                     // Handlers are attached to the copies only, so edits through the register list
-                    // mark the design dirty and refresh the instance row tooltip.
+                    // mark the design dirty and refresh the instance row tooltip. A copy's fields
+                    // report to the chip's register, so each field's value change repacks the copy
+                    // too, and a field edit announces the copy's Value as a typed value does.
                     foreach (Register reg in _Registers)
                     {
                         reg.PropertyChanged += new PropertyChangedEventHandler(register_PropertyChanged);
+                        reg.Fields.ForEach(field => field.PropertyChanged += (s, e) => reg.Value = reg.Value);
                     }
 
                     OnPropertyChanged("Registers");
