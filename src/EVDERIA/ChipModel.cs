@@ -913,6 +913,7 @@ namespace EVDERIA
                 {
                     AffectedPads.Add(ap);
                 }
+                AffectedModes.AddRange(oldReg.AffectedModes);
                 foreach (var f in oldReg.Fields)
                 {
                     this.Fields.Add(new Field(f));

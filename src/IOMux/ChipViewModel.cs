@@ -1037,11 +1037,13 @@ namespace IOMux
         }
 
         /// <summary>
-        /// Adds new labels every time it is called and never removes the earlier ones.
+        /// Removes the labels of its last call, tagged with this model, before adding new ones.
         /// </summary>
         public void UpdateDiagram()
         {
             var ballGrid = ((MainWindow)Application.Current.MainWindow).BallGrid;
+            foreach (var oldLabel in ballGrid.Children.OfType<Label>().Where(l => l.Tag == this).ToList())
+                ballGrid.Children.Remove(oldLabel);
             foreach (var instance in this.Instances)
             {
                 if (instance.IsChecked == true || (instance.IsChecked == null))
@@ -1051,6 +1053,7 @@ namespace IOMux
                         if (signal.IsChecked == true)
                         {
                             var label = new Label();
+                            label.Tag = this;
                             label.Background = (signal.IsConflicted == true) ? Brushes.OrangeRed : Brushes.LawnGreen;
                             label.BorderBrush = Brushes.Black;
                             label.BorderThickness = new Thickness(1);
@@ -1212,14 +1215,14 @@ namespace IOMux
                         csvDesign += String.Format("{0},{1},{2},{3},{4}{5}{5}",
                             PinMuxDesign.Chip,
                             PinMuxDesign.Package, 
-                            PinMuxDesign.Board, 
-                            PinMuxDesign.BoardRevision, 
-                            PinMuxDesign.Version,
+                            CsvField(PinMuxDesign.Board), 
+                            CsvField(PinMuxDesign.BoardRevision), 
+                            CsvField(PinMuxDesign.Version),
                             Environment.NewLine);
                         csvDesign += "Ball,Name,PowerGroup,Instance.Signal,Instance-Alias.Signal-Alias,Comment,Register,Value, Register,Value,Register,Value" + Environment.NewLine;
                         // The export includes every signal that is not explicitly unchecked, plus
-                        // every signal that is not muxed. Fields are not quoted, so a comma inside
-                        // a name or comment moves the columns that follow.
+                        // every signal that is not muxed. Typed names and comments are quoted where
+                        // they hold a comma, quote or line break, so the columns stay in place.
                         var designSigs = 
                             from i in Instances
                             from s in i.Signals
@@ -1227,15 +1230,14 @@ namespace IOMux
                             select s;
                         foreach (var sig in designSigs)
                         {
-                            csvDesign += String.Format("{0},{1},{2},{3}.{4},{5}.{6},{7}",
+                            csvDesign += String.Format("{0},{1},{2},{3}.{4},{5},{6}",
                                 sig.Pad.Connections[0].Ball,
                                 sig.Pad.Name,
                                 sig.Pad.PowerGroup == null ? "" : sig.Pad.PowerGroup.Name,
                                 sig.NativeInstance, 
                                 sig.Name, 
-                                sig.Instance.Alias, 
-                                sig.Alias, 
-                                sig.Comment);
+                                CsvField(sig.Instance.Alias + "." + sig.Alias), 
+                                CsvField(sig.Comment));
 
                             foreach (var reg in sig.Registers)
                             {
@@ -1268,10 +1270,20 @@ namespace IOMux
         }
 
         /// <summary>
+        /// Quotes a CSV field that holds a comma, a quote or a line break, doubling its quotes.
+        /// </summary>
+        static string CsvField(string text)
+        {
+            if (text == null || text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return text;
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
+        }
+
+        /// <summary>
         /// Design entries whose IsChecked is false are loaded too, so their aliases, comments and
         /// routings survive. Unresolved signals, registers or power groups open chooser dialogs. If
-        /// the signal chooser returns None, the load stops right away and leaves IsLoaded false and
-        /// IsWorking true.
+        /// the signal chooser returns None, the load stops right away, with IsLoaded set again and
+        /// IsWorking cleared.
         /// </summary>
         public void LoadDesign(PinMuxDesign design)
         {
@@ -1311,6 +1323,8 @@ namespace IOMux
                             MessageBox.Show("All information was not loaded from the design file into the IOMux Tool application.",
                                 "Invalid Design File",
                                 MessageBoxButton.OK, MessageBoxImage.Stop);
+                            this.IsLoaded = true;
+                            this.IsWorking = false;
                             return;
                         }
 
@@ -1491,6 +1505,8 @@ namespace IOMux
                             MessageBox.Show("All information was not loaded from the design file into the IOMux Tool application.",
                                 "Invalid Design File",
                                 MessageBoxButton.OK, MessageBoxImage.Stop);
+                            this.IsLoaded = true;
+                            this.IsWorking = false;
                             return;
                         }
 
@@ -1698,15 +1714,12 @@ namespace IOMux
 
             if (design.PowerSettings != null)
             {
-                // CopyTo replaces the PowerSetting objects themselves. A saved array longer than
-                // PowerSettings throws, and the order is taken from the file. The handlers are
-                // attached again below for this reason, and any settings that were not replaced
-                // end up with two handlers.
-                design.PowerSettings.CopyTo(this.PinMuxDesign.PowerSettings, 0);
-            }
-            foreach (var setting in this.PinMuxDesign.PowerSettings)
-            {
-                setting.PropertyChanged += new PropertyChangedEventHandler(DesignSetting_PropertyChanged);
+                // Each of the chip's settings takes the voltage saved under its name, in place, so
+                // the voltage list and its handlers stay; a name not in the file gives 0 V.
+                foreach (var setting in this.PinMuxDesign.PowerSettings)
+                {
+                    setting.Voltage = PowerSetting.GetVoltage(design.PowerSettings, setting.Name);
+                }
             }
 
             PinMuxDesign.Board = design.Board;

@@ -35,10 +35,10 @@ namespace IOMux
 
             this.Signal = signal;
             // The signal's change event is hooked here only when the signal's AltModes list is
-            // still null at construction time.
+            // still null at construction time; a change of the signal refreshes InUse.
             if (this.Signal.AltModes == null)
             {
-                Signal.PropertyChanged += this.PropertyChanged;
+                Signal.PropertyChanged += (sender, e) => this.OnPropertyChanged("InUse");
             }
         }
 
@@ -1013,9 +1013,9 @@ namespace Utils
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
         {
-            string[] separators = { "\r\nNOTE: " };
-            // Splits on "\r\nNOTE: " and drops empty pieces. For "Enable\r\n\r\nNOTE: x" the
-            // result is "Enable\r\n" and "x", so the description keeps one line break.
+            string[] separators = { "\r\n\r\nNOTE: " };
+            // Splits on the "\r\n\r\nNOTE: " that Convert inserts and drops empty pieces. For
+            // "Enable\r\n\r\nNOTE: x" the result is "Enable" and "x".
             string[] strings = ((string)value).Split(separators, StringSplitOptions.RemoveEmptyEntries);
 
             return strings;

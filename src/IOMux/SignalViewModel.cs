@@ -160,15 +160,13 @@ namespace IOMux
             }
             else
             {
-                string[] commentAlias = { "; WAS ", "WAS " };
-                // The split strips both "; WAS " and a leading "WAS ", so comments[0] is either
-                // the user's own text or the leftover "Instance:..." of a generated note; a
-                // comment made only of a separator would leave the array empty and fail the index
-                // below.
-                string[] comments = Comment.Split(commentAlias, StringSplitOptions.RemoveEmptyEntries);
+                string[] commentAlias = { "; WAS Instance:" };
+                // The split cuts only at the generated "; WAS Instance:" note, so comments[0] is
+                // either the user's own text, whatever words it holds, or a generated note alone.
+                string[] comments = Comment.Split(commentAlias, StringSplitOptions.None);
 
                 // Scrub out any user comments/signals and keep only tool generated renaming tweaks
-                if (comments[0].StartsWith("Instance:"))
+                if (comments[0].StartsWith("WAS Instance:"))
                 {
                     if (NativeInstance != Instance.Alias || Name != Alias)
                         Comment = string.Format("WAS Instance:{0} Signal:{1}", NativeInstance, Name);

@@ -410,10 +410,6 @@ namespace IOMux
                 }
             }
 
-            // The dirty flag is cleared before the dialog opens, so cancelling the dialog, or a
-            // load that fails, still leaves the current design shown as unmodified.
-            IsDesignDirty = false;
-
             OpenFileDialog dlg = new OpenFileDialog();
 
             dlg.Filter = "IO Mux Design files(*.xml)|*.xml|All files(*.*)|*.*";
@@ -461,20 +457,23 @@ namespace IOMux
                 }
 
                 // Selecting the device runs the full device-change path, including its own save
-                // prompt, which is skipped here because the dirty flag has just been cleared.
+                // prompt, which is skipped here because the dirty flag is cleared just before it;
+                // the user has answered the prompt above. Until then a cancelled dialog, or a load
+                // that fails, leaves the current design and its dirty flag as they were.
                 foreach (System.Windows.Controls.MenuItem menuItem in this.MenuItemDevice.Items)
                 {
                     ChipModel chip = menuItem.Tag as ChipModel;
                     if (chip.Description == design.Chip)
                     {
+                        IsDesignDirty = false;
                         RoutedEventArgs e2 = new RoutedEventArgs(null, menuItem);
                         MenuItem_Device_Click(null, e2);
                         break;
                     }
                 }
                 // If no device matched, ChipModel still refers to any device that was open before,
-                // so this check only catches the case where nothing was open.
-                if (this.ChipModel == null)
+                // so its chip is checked too.
+                if (this.ChipModel == null || this.ChipModel.Chip != design.Chip)
                 {
                     MessageBox.Show(string.Format("The {0} device is not supported in this version of the IOMux Tool.", design.Chip),
                                       "IO Mux",
@@ -605,8 +604,8 @@ namespace IOMux
                 bool saved = ChipModel.SaveDesign(dlg.FileName);
                 if (saved)
                 {
-                    // After an export the exported file becomes the current design file name, and
-                    // later plain Saves go to that path.
+                    // SaveDesign reports success for an XML design only, so an export leaves the
+                    // design file name and the dirty flag as they were.
                     DesignFilename = dlg.FileName;
                     IsDesignDirty = false;
                 }
@@ -1278,10 +1277,6 @@ namespace IOMux
                 }
             }
 
-            // As with Open, the dirty flag is cleared before the dialog, so cancelling leaves the
-            // current design shown as unmodified.
-            IsDesignDirty = false;
-
             OpenFileDialog dlg = new OpenFileDialog();
 
             dlg.Filter = "IO Mux Design files(*.xml)|*.xml|All files(*.*)|*.*";
@@ -1313,12 +1308,14 @@ namespace IOMux
                     ChipModel chip = menuItem.Tag as ChipModel;
                     if (chip.Description == old_design.Chip)
                     {
+                        // As with Open, the dirty flag is cleared only once a device is chosen.
+                        IsDesignDirty = false;
                         RoutedEventArgs e2 = new RoutedEventArgs(null, menuItem);
                         MenuItem_Device_Click(null, e2);
                         break;
                     }
                 }
-                if (this.ChipModel == null)
+                if (this.ChipModel == null || this.ChipModel.Chip != old_design.Chip)
                 {
                     MessageBox.Show(string.Format("The {0} device is not supported in this version of the IOMux Tool.", old_design.Chip),
                                       "IO Mux",
@@ -1361,8 +1358,6 @@ namespace IOMux
                 }
             }
 
-            IsDesignDirty = false;
-
             OpenFileDialog dlg = new OpenFileDialog();
 
             dlg.Filter = "IO Mux Design files(*.xml)|*.xml|All files(*.*)|*.*";
@@ -1394,12 +1389,14 @@ namespace IOMux
                     ChipModel chip = menuItem.Tag as ChipModel;
                     if (chip.Description == old_design.Chip)
                     {
+                        // As with Open, the dirty flag is cleared only once a device is chosen.
+                        IsDesignDirty = false;
                         RoutedEventArgs e2 = new RoutedEventArgs(null, menuItem);
                         MenuItem_Device_Click(null, e2);
                         break;
                     }
                 }
-                if (this.ChipModel == null)
+                if (this.ChipModel == null || this.ChipModel.Chip != old_design.Chip)
                 {
                     MessageBox.Show(string.Format("The {0} device is not supported in this version of the IOMux Tool.", old_design.Chip),
                                       "IO Mux",

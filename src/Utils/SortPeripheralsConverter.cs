@@ -24,7 +24,8 @@ namespace Utils
             // applies to all of them. The cast requires a source whose default view is a
             // ListCollectionView, such as a list.
             ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(x);
-            lcv.CustomSort = StringLogicalComparer.Default;
+            if (lcv != null)
+                lcv.CustomSort = StringLogicalComparer.Default;
             return lcv;
         }
 
