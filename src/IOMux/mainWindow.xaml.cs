@@ -1599,31 +1599,4 @@ namespace IOMux
 
         #endregion // SIGNAL TREE OVERVIEW RULER
     }
-
-    #region Data Definitions
-
-    public enum CodeStyles
-    {
-        Basic,
-        ExpandedFields,
-        CommentedSelections,
-        FullComments
-    }
-
-    public enum DataViewMode
-    {
-        SharedPins,
-        Comments,
-        BallDiagram
-    }
-
-    /// <summary>
-    /// Implementers expose the brush used to paint the ruler's background.
-    /// </summary>
-    public interface IOverviewRuler
-    {
-        Brush Background { get; }
-    }
-
-    #endregion Data Definitions
 }
