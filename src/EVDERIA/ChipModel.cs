@@ -1341,9 +1341,9 @@ namespace EVDERIA
                     {
                         _Registers.Add(new Register(pr, this));
                     }
-                    foreach (GroupRegister pr in RegisterList.IomuxRegisters.GroupRegisters)
+                    foreach (GroupRegister gr in RegisterList.IomuxRegisters.GroupRegisters)
                     {
-                        _Registers.Add(new Register(pr, this));
+                        _Registers.Add(new Register(gr, this));
                     }
 
                     foreach (InputSelectRegister isr in RegisterList.IomuxRegisters.InputSelectRegisters)

@@ -20,7 +20,7 @@ namespace IOMux
 {
     public class ChipViewModel : INotifyPropertyChanged
     {
-        public bool IsInititalized { get; private set; }
+        public bool IsInitialized { get; private set; }
         public bool IsLoaded { get; set; }
         bool _IsWorking;
         public bool IsWorking
@@ -243,12 +243,12 @@ namespace IOMux
         /// Builds the view models for customer-audience instances, rebuilds the ball grid in the
         /// main window, and creates one power setting per power group at 0.0 V. It reads
         /// Application.Current.MainWindow as a MainWindow, so it must run on the UI thread after
-        /// that window exists. IsInititalized stays false until the end, so UpdateMatched,
+        /// that window exists. IsInitialized stays false until the end, so UpdateMatched,
         /// UpdateConflicts and UpdateDocument return early if they are reached during construction.
         /// </summary>
         public ChipViewModel(ChipModel chipModel, DataViewMode viewMode, bool autoUpdate, CodeStyles codeStyle)
         {
-            this.IsInititalized = false;
+            this.IsInitialized = false;
             this.ChipModel = chipModel;
             this.IsChecked = false;
             this.IsExpanded = true;
@@ -396,7 +396,7 @@ namespace IOMux
             }
             this.PinMuxDesign.PropertyChanged += new PropertyChangedEventHandler(DesignSetting_PropertyChanged);
 
-            this.IsInititalized = true;
+            this.IsInitialized = true;
             this.IsLoaded = true;
         }
 
@@ -527,7 +527,7 @@ namespace IOMux
         /// </summary>
         public void UpdateMatched(string searchString)
         {
-            if (!this.IsInititalized) return;
+            if (!this.IsInitialized) return;
 
             foreach (var instance in this.Instances)
             {
@@ -579,7 +579,7 @@ namespace IOMux
         /// </summary>
         public void UpdateConflicts()
         {
-            if (!this.IsInititalized) return;
+            if (!this.IsInitialized) return;
 
             ConflictedCount = 0;
             foreach (var instance in this.Instances)
@@ -720,7 +720,7 @@ namespace IOMux
             var stopWatch = new Stopwatch();
             stopWatch.Start();
 
-            if (!this.IsInititalized) return;
+            if (!this.IsInitialized) return;
 
             var ballGrid = ((MainWindow)Application.Current.MainWindow).BallGrid;
             this.DesignTable.RowGroups[0].Rows.Clear();
@@ -758,10 +758,10 @@ namespace IOMux
             //
             var validityCheck = new Paragraph(new Run(string.Format("{0}  ", BallUse)));
             
-            var confictedDesc = new Bold(new Run(ConflictedDesc));
-            if (ConflictedCount != 0) confictedDesc.Foreground = Brushes.OrangeRed;
+            var conflictedDesc = new Bold(new Run(ConflictedDesc));
+            if (ConflictedCount != 0) conflictedDesc.Foreground = Brushes.OrangeRed;
             validityCheck.Padding = new Thickness(5, 0, 0, 5);
-            validityCheck.Inlines.Add(confictedDesc);
+            validityCheck.Inlines.Add(conflictedDesc);
 
             this.DesignTable.RowGroups[0].Rows.Add(new TableRow());
             this.DesignTable.RowGroups[0].Rows[row].Cells.Add(new TableCell(validityCheck));
@@ -885,13 +885,13 @@ namespace IOMux
                             var col6 = new Paragraph();
                             var col7 = new Paragraph(new InlineUIContainer(new TextBlock(new Run(signal.Comment))));
 
-                            var col3Color = (signal.IsConflicted == true)  ? Brushes.OrangeRed : Brushes.Black;
+                            var rowColor = (signal.IsConflicted == true)  ? Brushes.OrangeRed : Brushes.Black;
                             col1.Foreground =
                                 col2.Foreground =
                                     col3.Foreground =
                                         col4.Foreground =
                                             col5.Foreground =
-                                                col6.Foreground = col3Color;
+                                                col6.Foreground = rowColor;
                             col7.Foreground = Brushes.Green;
 
                             var signalRow = new TableRow();

@@ -231,9 +231,9 @@ namespace IOMux
             if (updateChildren && this._IsChecked.HasValue)
             {
                 Chip.IsLoaded = false;
-                foreach (SignalViewModel instance in Signals)
+                foreach (SignalViewModel signal in Signals)
                 {
-                    instance.SetIsChecked(_IsChecked, false);
+                    signal.SetIsChecked(_IsChecked, false);
                 }
 
                 // Unchecking may not take on every signal; if any stays checked or mixed, the node

@@ -97,7 +97,7 @@ namespace IOMux
                 {
                     // Only a transition to true reaches the signal, which then adopts this
                     // routing. Unchecking, or going to null, changes this row alone.
-                    this.Signal.SelectAtlMode(this.RoutingInfo);
+                    this.Signal.SelectAltMode(this.RoutingInfo);
                 }
                 this.OnPropertyChanged("InUse");
                 this.OnPropertyChanged("IsChecked");

@@ -446,7 +446,7 @@ namespace IOMux
                 }
             }
 
-            bool wasBallAdded = false;
+            bool ballsChanged = false;
             // DesignedInBalls maps a ball to the modes using it; a ball entry exists only while
             // its list is non-empty, and adding or removing the entry is what triggers the chart
             // refresh.
@@ -455,7 +455,7 @@ namespace IOMux
                 if (!Instance.Chip.DesignedInBalls.ContainsKey(CurrentRouting.Ball))
                 {
                     Instance.Chip.DesignedInBalls.Add(CurrentRouting.Ball, new List<PadNet.Mode>());
-                    wasBallAdded = true;
+                    ballsChanged = true;
                 }
 
                 Instance.Chip.DesignedInBalls[CurrentRouting.Ball].Add(CurrentRouting.Mode);
@@ -469,11 +469,11 @@ namespace IOMux
                 if (Instance.Chip.DesignedInBalls[CurrentRouting.Ball].Count == 0)
                 {
                     Instance.Chip.DesignedInBalls.Remove(CurrentRouting.Ball);
-                    wasBallAdded = true;
+                    ballsChanged = true;
                 }
             }
 
-            if (wasBallAdded)
+            if (ballsChanged)
                 Instance.Chip.BallUse = string.Empty;   // This will force a refresh of the counting IIO charts
 
             // Conflict and document updates run only after loading and with auto-update on, so
@@ -487,11 +487,11 @@ namespace IOMux
             OnPropertyChanged("IsChecked");
         }
 
-        public void SelectAtlMode(RouteInfo routing)
+        public void SelectAltMode(RouteInfo routing)
         {
-            // Despite its name, this flag is also set when a new ball entry is added, since either
-            // change requires the ball usage to be recounted.
-            bool wasBallRemoved = false;
+            // Set when a ball entry is removed or added, since either change requires the ball
+            // usage to be recounted.
+            bool ballsChanged = false;
 
             //ensure Last Selected AltMode isn't checked
             foreach (AltModeViewModel mode in AltModes)
@@ -502,7 +502,7 @@ namespace IOMux
                 {
                     mode.IsChecked = false;
 
-                    if (!Instance.Chip.IsInititalized)
+                    if (!Instance.Chip.IsInitialized)
                         break;
 
                     if (IsChecked == true && Instance.Chip.DesignedInBalls.ContainsKey(CurrentRouting.Ball))
@@ -512,7 +512,7 @@ namespace IOMux
                         if (Instance.Chip.DesignedInBalls[CurrentRouting.Ball].Count == 0)
                         {
                             Instance.Chip.DesignedInBalls.Remove(CurrentRouting.Ball);
-                            wasBallRemoved = true;
+                            ballsChanged = true;
                         }
                     }
                     break;
@@ -524,14 +524,14 @@ namespace IOMux
             CurrentRouting = routing;
             Registers = null;
 
-            if (Instance.Chip.IsInititalized)
+            if (Instance.Chip.IsInitialized)
             {
                 if (IsChecked == true)
                 {
                     if (!Instance.Chip.DesignedInBalls.ContainsKey(CurrentRouting.Ball))
                     {
                         Instance.Chip.DesignedInBalls.Add(CurrentRouting.Ball, new List<PadNet.Mode>());
-                        wasBallRemoved = true;
+                        ballsChanged = true;
                     }
 
                     Instance.Chip.DesignedInBalls[CurrentRouting.Ball].Add(CurrentRouting.Mode);
@@ -550,7 +550,7 @@ namespace IOMux
                 }
             }
 
-            if (wasBallRemoved)
+            if (ballsChanged)
                 Instance.Chip.BallUse = string.Empty;   // This will force a refresh of the counting IIO charts
 
             OnPropertyChanged("CurrentRouting");

@@ -18,12 +18,12 @@ namespace Utils
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var x = value as IEnumerable<InstanceViewModel>;
+            var instances = value as IEnumerable<InstanceViewModel>;
 
             // The default view is shared by every binding to the same collection, so the sort
             // applies to all of them. The cast requires a source whose default view is a
             // ListCollectionView, such as a list.
-            ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(x);
+            ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(instances);
             if (lcv != null)
                 lcv.CustomSort = StringLogicalComparer.Default;
             return lcv;

@@ -18,12 +18,12 @@ namespace Utils
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var x = value as IEnumerable<SignalViewModel>;
+            var signals = value as IEnumerable<SignalViewModel>;
 
             // The default view is shared by every binding to the same collection, so the sort
             // applies to all of them. The cast requires a source whose default view is a
             // ListCollectionView, such as a list.
-            ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(x);
+            ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(signals);
             if (lcv != null)
                 lcv.CustomSort = StringLogicalComparer.Default;
             return lcv;
