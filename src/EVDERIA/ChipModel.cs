@@ -1440,8 +1440,7 @@ namespace EVDERIA
 
         public PadNet.Mode GetMode(string fromRef)
         {
-            IEnumerable<PadNet.Mode> allModes = PadNets.SelectMany(pn => pn.Modes);
-            return allModes.Single(m => m.Id == fromRef);
+            return PadNets.SelectMany(pn => pn.Modes).Single(m => m.Id == fromRef);
         }
 
         [XmlIgnore]

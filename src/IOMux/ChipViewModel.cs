@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml;
 using System.Xml.Serialization;
-using System.Diagnostics;
 using EVDERIA;
 
 
@@ -302,9 +301,9 @@ namespace IOMux
             var gridBackground = new Border();
             gridBackground.Background = Brushes.BlanchedAlmond;
             Grid.SetColumn(gridBackground, 1);
-            Grid.SetColumnSpan(gridBackground, (int)this.ChipModel.Package.Columns);
+            Grid.SetColumnSpan(gridBackground, this.ChipModel.Package.Columns);
             Grid.SetRow(gridBackground, 1);
-            Grid.SetRowSpan(gridBackground, (int)this.ChipModel.Package.Rows);
+            Grid.SetRowSpan(gridBackground, this.ChipModel.Package.Rows);
             ballGrid.Children.Add(gridBackground);
 
             for (int row = 1; row < this.ChipModel.Package.Rows + 1; row++)
@@ -316,7 +315,7 @@ namespace IOMux
             for (int col = 0; col < this.ChipModel.Package.Columns + 2; col++)
             {
                 ballGrid.Children.Add(MakeColumnLabel(0, col));
-                ballGrid.Children.Add(MakeColumnLabel((int)(this.ChipModel.Package.Rows + 1), col));
+                ballGrid.Children.Add(MakeColumnLabel(this.ChipModel.Package.Rows + 1, col));
             }
 
             // Make buttons for ball focus change events.
@@ -370,8 +369,8 @@ namespace IOMux
                     ToolTipService.SetShowDuration(ballLabel, 30000);
                     ballLabel.BorderBrush = Brushes.Black;
                     ballLabel.BorderThickness = new Thickness(1);
-                    Grid.SetRow(ballLabel, (int)ChipModel.Package.RowIndex(ball.ToString()));
-                    Grid.SetColumn(ballLabel, (int)ChipModel.Package.ColumnIndex(ball.ToString()));
+                    Grid.SetRow(ballLabel, ChipModel.Package.RowIndex(ball.ToString()));
+                    Grid.SetColumn(ballLabel, ChipModel.Package.ColumnIndex(ball.ToString()));
 
                     var padNet = this.ChipModel.GetPadNetFromBall(ball.ToString());
                     ballLabel.ToolTip = MakeDefaultPinToolTip(padNet, ball.ToString());
@@ -717,9 +716,6 @@ namespace IOMux
         /// </summary>
         public void UpdateDocument()
         {
-            var stopWatch = new Stopwatch();
-            stopWatch.Start();
-
             if (!this.IsInitialized) return;
 
             var ballGrid = ((MainWindow)Application.Current.MainWindow).BallGrid;
@@ -1012,8 +1008,6 @@ namespace IOMux
             }
 
             OnPropertyChanged("DesignTable");
-
-            stopWatch.Stop();
         }
 
         /// <summary>
@@ -1061,8 +1055,8 @@ namespace IOMux
                             label.VerticalAlignment = VerticalAlignment.Center;
                             var ball = signal.CurrentRouting.Ball;
                             label.Content = ball + Environment.NewLine + signal.Name;
-                            Grid.SetRow(label, (int)ChipModel.Package.RowIndex(ball));
-                            Grid.SetColumn(label, (int)ChipModel.Package.ColumnIndex(ball));
+                            Grid.SetRow(label, ChipModel.Package.RowIndex(ball));
+                            Grid.SetColumn(label, ChipModel.Package.ColumnIndex(ball));
                             ballGrid.Children.Add(label);
                         }
                     }
@@ -1106,9 +1100,6 @@ namespace IOMux
         public bool SaveDesign(string filename)
         {
             this.IsWorking = true;
-
-            var stopWatch = new Stopwatch();
-            stopWatch.Start();
 
             var success = false;
             var ext = Path.GetExtension(filename);
@@ -1264,8 +1255,6 @@ namespace IOMux
 
             this.IsWorking = false;
 
-            stopWatch.Stop();
-
             return success;
         }
 
@@ -1289,11 +1278,6 @@ namespace IOMux
         {
             this.IsLoaded = false;
             this.IsWorking = true;
-
-            var stopWatch = new Stopwatch();
-            stopWatch.Start();
-
-            var errorMsg = string.Empty;
 
             if (design.SignalDesigns != null)
             {
@@ -1334,7 +1318,6 @@ namespace IOMux
                                 String.Format("Signal {0} {1} was not loaded.", signalDesign.NativeInstance, signalDesign.Name),
                                 "Invalid Design File",
                                 MessageBoxButton.OK, MessageBoxImage.Stop);
-                            errorMsg += String.Format("{0}.{1}\n", signalDesign.NativeInstance, signalDesign.Name);
 
                             continue;
                         }
@@ -1346,9 +1329,8 @@ namespace IOMux
 
                     if (signalModel.IsMuxed)
                     {
-                        var myModes = signalModel.AltModes;
                         // Single() throws unless exactly one alternate mode is on the saved ball.
-                        myModes.Single(m => m.RoutingInfo.Ball == signalDesign.Routing.Ball).IsChecked = true;
+                        signalModel.AltModes.Single(m => m.RoutingInfo.Ball == signalDesign.Routing.Ball).IsChecked = true;
                     }
 
                     // Set register values
@@ -1356,8 +1338,7 @@ namespace IOMux
                     {
                         foreach (var designReg in signalDesign.Registers)
                         {
-                            var myRegs = signalModel.Registers;
-                            ChipModel.Register modelReg = myRegs.Find(r => r.Name == designReg.Name);
+                            ChipModel.Register modelReg = signalModel.Registers.Find(r => r.Name == designReg.Name);
                             if (modelReg == null)
                             {
                                 var regChooser = new DataChooserDialog(Application.Current.MainWindow, designReg.Name, this.Chip, signalModel.Registers);
@@ -1374,7 +1355,6 @@ namespace IOMux
                                         String.Format("Could not find {0} register in chip database.", designReg.Name), 
                                         "Invalid Design File", 
                                         MessageBoxButton.OK, MessageBoxImage.Stop);
-                                    errorMsg += designReg.Name + "\n";
                                 }
                             }
 
@@ -1429,7 +1409,6 @@ namespace IOMux
                                 String.Format("Could not find {0} power group in chip database.", designPowerSetting.Name), 
                                 "Invalid Design File", 
                                 MessageBoxButton.OK, MessageBoxImage.Stop);
-                            errorMsg += designPowerSetting.Name + "\n";
                         }
                     }
                     if (powerSetting != null)
@@ -1459,8 +1438,6 @@ namespace IOMux
             }
 
             this.IsWorking = false;
-
-            stopWatch.Stop();
         }
 
         /// <summary>
@@ -1471,11 +1448,6 @@ namespace IOMux
         {
             this.IsLoaded = false;
             this.IsWorking = true;
-
-            var stopWatch = new Stopwatch();
-            stopWatch.Start();
-
-            var errorMsg = string.Empty;
 
             if (design.SignalDesigns != null)
             {
@@ -1516,7 +1488,6 @@ namespace IOMux
                                 String.Format("Signal {0} {1} was not loaded.", signalDesign.NativeInstance, signalDesign.Name),
                                 "Invalid Design File",
                                 MessageBoxButton.OK, MessageBoxImage.Stop);
-                            errorMsg += String.Format("{0}.{1}\n", signalDesign.NativeInstance, signalDesign.Name);
 
                             continue;
                         }
@@ -1528,8 +1499,7 @@ namespace IOMux
 
                     if (signalModel.IsMuxed)
                     {
-                        var myModes = signalModel.AltModes;
-                        myModes.Single(m => m.RoutingInfo.Ball == signalDesign.AltMode.BallNumber).IsChecked = true;
+                        signalModel.AltModes.Single(m => m.RoutingInfo.Ball == signalDesign.AltMode.BallNumber).IsChecked = true;
                     }
 
                     // Set register values
@@ -1537,8 +1507,7 @@ namespace IOMux
                     {
                         foreach (var designReg in signalDesign.Registers)
                         {
-                            var myRegs = signalModel.Registers;
-                            ChipModel.Register modelReg = myRegs.Find(r => r.Name == designReg.Name);
+                            ChipModel.Register modelReg = signalModel.Registers.Find(r => r.Name == designReg.Name);
                             if (modelReg == null)
                             {
                                 var regChooser = new DataChooserDialog(Application.Current.MainWindow, designReg.Name, this.Chip, signalModel.Registers);
@@ -1555,7 +1524,6 @@ namespace IOMux
                                         String.Format("Could not find {0} register in chip database.", designReg.Name),
                                         "Invalid Design File",
                                         MessageBoxButton.OK, MessageBoxImage.Stop);
-                                    errorMsg += designReg.Name + "\n";
                                 }
                             }
 
@@ -1610,7 +1578,6 @@ namespace IOMux
                                 String.Format("Could not find {0} power group in chip database.", designPowerSetting.Name),
                                 "Invalid Design File",
                                 MessageBoxButton.OK, MessageBoxImage.Stop);
-                            errorMsg += designPowerSetting.Name + "\n";
                         }
                     }
                     if (powerSetting != null)
@@ -1639,17 +1606,12 @@ namespace IOMux
             }
 
             this.IsWorking = false;
-
-            stopWatch.Stop();
         }
 
         public void Load_V30_Design(OldPinMuxDesign design)
         {
             this.IsLoaded = false;
             this.IsWorking = true;
-
-            var stopWatch = new Stopwatch();
-            stopWatch.Start();
 
             // Peripheral names are matched by lowercasing the design's name, so instance names are
             // expected to be lowercase. Signals are matched when the saved port name ends with the
@@ -1740,8 +1702,6 @@ namespace IOMux
             }
 
             this.IsWorking = false;
-
-            stopWatch.Stop();
         }
 
         /// <summary>

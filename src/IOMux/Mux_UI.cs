@@ -313,8 +313,7 @@ namespace IOMux
         /// </summary>
         public int Compare(AltModeViewModel altmode1, AltModeViewModel altmode2)
         {
-            var comparer = Utils.StringLogicalComparer.Default;
-            return comparer.Compare(altmode1.RoutingInfo.Mode.Name, altmode2.RoutingInfo.Mode.Name);
+            return Utils.StringLogicalComparer.Default.Compare(altmode1.RoutingInfo.Mode.Name, altmode2.RoutingInfo.Mode.Name);
         }
 
         static readonly IComparer<AltModeViewModel> _default = new AltModeViewModelComparer();
@@ -568,8 +567,7 @@ namespace Utils
 
             // Values come back in Enum.GetValues order. Members that share one numeric value
             // appear once for each name.
-            IEnumerable<EnumType> enumValues = System.Enum.GetValues(typeof(EnumType)).Cast<EnumType>();
-            return enumValues;
+            return System.Enum.GetValues(typeof(EnumType)).Cast<EnumType>();
         }
 
         public static List<string> GetItemDescriptionsInEnum()
@@ -673,7 +671,7 @@ namespace Utils
                 // no member. The IsValidEnumValue extension is the check that rejects such values.
                 if (!((Enum)(object)retv).IsValidEnumValue())
                 {
-                    retv = (EnumType)default(EnumType);
+                    retv = default(EnumType);
                     return false;
                 }
 
@@ -1016,9 +1014,7 @@ namespace Utils
             string[] separators = { "\r\n\r\nNOTE: " };
             // Splits on the "\r\n\r\nNOTE: " that Convert inserts and drops empty pieces. For
             // "Enable\r\n\r\nNOTE: x" the result is "Enable" and "x".
-            string[] strings = ((string)value).Split(separators, StringSplitOptions.RemoveEmptyEntries);
-
-            return strings;
+            return ((string)value).Split(separators, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 }

@@ -23,7 +23,6 @@ using ReferenceT = EVDERIA.ChipModel.ReferenceT;
 using PinTypes = EVDERIA.ChipModel.PinTypes;
 using Value = EVDERIA.ChipModel.Value;
 
-using System.Diagnostics;
 using System.Windows.Media.Effects;
 
 using System.Collections;
@@ -397,12 +396,7 @@ namespace IOMux
             }
             set
             {
-                Stopwatch timer = new Stopwatch();
-                timer.Start();
-
                 this.SetIsChecked(value, true);
-
-                timer.Stop();
             }
         }
 

@@ -466,8 +466,7 @@ namespace IOMux
                     if (chip.Description == design.Chip)
                     {
                         IsDesignDirty = false;
-                        RoutedEventArgs e2 = new RoutedEventArgs(null, menuItem);
-                        MenuItem_Device_Click(null, e2);
+                        MenuItem_Device_Click(null, new RoutedEventArgs(null, menuItem));
                         break;
                     }
                 }
@@ -1310,8 +1309,7 @@ namespace IOMux
                     {
                         // As with Open, the dirty flag is cleared only once a device is chosen.
                         IsDesignDirty = false;
-                        RoutedEventArgs e2 = new RoutedEventArgs(null, menuItem);
-                        MenuItem_Device_Click(null, e2);
+                        MenuItem_Device_Click(null, new RoutedEventArgs(null, menuItem));
                         break;
                     }
                 }
@@ -1391,8 +1389,7 @@ namespace IOMux
                     {
                         // As with Open, the dirty flag is cleared only once a device is chosen.
                         IsDesignDirty = false;
-                        RoutedEventArgs e2 = new RoutedEventArgs(null, menuItem);
-                        MenuItem_Device_Click(null, e2);
+                        MenuItem_Device_Click(null, new RoutedEventArgs(null, menuItem));
                         break;
                     }
                 }

@@ -82,8 +82,7 @@ namespace Utils
             if (e.Uri != null
               && !string.IsNullOrEmpty(e.Uri.OriginalString))
             {
-                string uri = e.Uri.AbsoluteUri;
-                Process.Start(new ProcessStartInfo(uri));
+                Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
                 e.Handled = true;
             }
         }
@@ -139,9 +138,8 @@ namespace Utils
             {
                 string strDescription = this.CalculatePropertyValue<AssemblyDescriptionAttribute>(propertyNameDescription, xPathDescription);
 
-                // String.Format with no arguments just returns the literal, so this appends a
-                // blank line and a header after the attribute text.
-                strDescription += String.Format("\r\n\r\nSupported devices and related documents:\r\n");
+                // A blank line and a header follow the attribute text.
+                strDescription += "\r\n\r\nSupported devices and related documents:\r\n";
                 // The chips come from the owner window in ChipDataDictionary's value order. Each
                 // one adds an indented line of the form four spaces, description, two tabs,
                 // version, CRLF.
