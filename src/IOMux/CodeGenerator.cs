@@ -95,17 +95,17 @@ namespace IOMux
         public const string writeMuxRegCallDesc = "{0}// Config {1}.{2} to pad {3}({4})\n";
 
         /// <summary>
-        /// The write basic fun"".
+        /// The basic register write, with the field values in a line-end comment.
         /// </summary>
         public const string writeBasicFunctionCall = "{0}HW_{1}_WR({2}); // {3}\n";
 
         /// <summary>
-        /// The write basic fun""2.
+        /// The basic register write, with the field values in a comment on the line above.
         /// </summary>
         public const string writeBasicFunctionCall2 = "{0}// {3}\n{0}HW_{1}_WR({2});\n";
 
         /// <summary>
-        /// The write expanded fields fun"".
+        /// The register write with its fields expanded.
         /// </summary>
         public const string writeExpandedFieldsFunctionCall = "{0}HW_{1}_WR(\n{2});\n";
 

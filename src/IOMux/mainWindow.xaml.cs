@@ -1177,7 +1177,7 @@ namespace IOMux
 
             e.Handled = true;
         }
-        #endregion // #endregion // TREEVIEW DRAG AND DROP FUNCTIONS
+        #endregion // TREEVIEW DRAG AND DROP FUNCTIONS
 
         private void InstanceViewModel_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
@@ -1427,7 +1427,7 @@ namespace IOMux
 
         }
 
-        #endregion //#endregion // Import IOMux Files Version 3.3 and 3.0
+        #endregion // Import IOMux Files Version 3.3 and 3.0
 
         #region Signal Tree Overview Ruler
 
